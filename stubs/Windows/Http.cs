@@ -1,0 +1,156 @@
+// Stand-in for the Windows Runtime HTTP client (Windows.Web.Http), handing on to
+// System.Net.Http with no automatic decompression.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Windows.Storage.Streams;
+using Windows.Web.Http.Headers;
+using Net = System.Net.Http;
+
+namespace Windows.Web.Http
+{
+    public enum HttpStatusCode
+    {
+        BadRequest = 400,
+        InternalServerError = 500,
+        BadGateway = 502,
+        ServiceUnavailable = 503,
+        GatewayTimeout = 504
+    }
+
+    public sealed class HttpMethod
+    {
+        private HttpMethod(string method)
+        {
+            Method = method;
+        }
+
+        public string Method { get; private set; }
+
+        public static HttpMethod Get { get; } = new HttpMethod("GET");
+    }
+
+    public sealed class HttpClient
+    {
+        private readonly Net.HttpClient client = new Net.HttpClient(new Net.HttpClientHandler { AutomaticDecompression = DecompressionMethods.None });
+
+        public HttpClient()
+        {
+            DefaultRequestHeaders = new HttpRequestHeaderCollection(client.DefaultRequestHeaders);
+        }
+
+        public HttpRequestHeaderCollection DefaultRequestHeaders { get; private set; }
+
+        public async Task<HttpResponseMessage> GetAsync(Uri uri)
+        {
+            using (Net.HttpResponseMessage response = await client.GetAsync(uri))
+            {
+                return new HttpResponseMessage(response, await response.Content.ReadAsByteArrayAsync());
+            }
+        }
+    }
+
+    public sealed class HttpResponseMessage
+    {
+        internal HttpResponseMessage(Net.HttpResponseMessage response, byte[] body)
+        {
+            StatusCode = (HttpStatusCode)(int)response.StatusCode;
+            IsSuccessStatusCode = response.IsSuccessStatusCode;
+            Headers = response.Headers.ToDictionary(h => h.Key, h => string.Join(", ", h.Value));
+            Content = new HttpBufferContent(body, new HttpContentHeaderCollection(response.Content.Headers.ContentEncoding));
+        }
+
+        public HttpStatusCode StatusCode { get; private set; }
+
+        public bool IsSuccessStatusCode { get; private set; }
+
+        public IReadOnlyDictionary<string, string> Headers { get; private set; }
+
+        public HttpBufferContent Content { get; private set; }
+    }
+
+    public sealed class HttpBufferContent
+    {
+        private readonly byte[] body;
+
+        internal HttpBufferContent(byte[] body, HttpContentHeaderCollection headers)
+        {
+            this.body = body;
+            Headers = headers;
+        }
+
+        public HttpContentHeaderCollection Headers { get; private set; }
+
+        public Task<IBuffer> ReadAsBufferAsync()
+        {
+            return Task.FromResult<IBuffer>(new Windows.Storage.Streams.Buffer(body));
+        }
+    }
+}
+
+namespace Windows.Web.Http.Headers
+{
+    public sealed class HttpRequestHeaderCollection
+    {
+        internal HttpRequestHeaderCollection(Net.Headers.HttpRequestHeaders headers)
+        {
+            AcceptEncoding = new HttpContentCodingWithQualityHeaderValueCollection(headers.AcceptEncoding);
+        }
+
+        public HttpContentCodingWithQualityHeaderValueCollection AcceptEncoding { get; private set; }
+    }
+
+    public sealed class HttpContentCodingWithQualityHeaderValueCollection
+    {
+        private readonly Net.Headers.HttpHeaderValueCollection<Net.Headers.StringWithQualityHeaderValue> values;
+
+        internal HttpContentCodingWithQualityHeaderValueCollection(Net.Headers.HttpHeaderValueCollection<Net.Headers.StringWithQualityHeaderValue> values)
+        {
+            this.values = values;
+        }
+
+        public void Add(HttpContentCodingWithQualityHeaderValue item)
+        {
+            values.Add(new Net.Headers.StringWithQualityHeaderValue(item.ContentCoding));
+        }
+    }
+
+    public sealed class HttpContentCodingWithQualityHeaderValue
+    {
+        public HttpContentCodingWithQualityHeaderValue(string contentCoding)
+        {
+            ContentCoding = contentCoding;
+        }
+
+        public string ContentCoding { get; private set; }
+    }
+
+    public sealed class HttpContentHeaderCollection
+    {
+        internal HttpContentHeaderCollection(IEnumerable<string> contentEncoding)
+        {
+            ContentEncoding = contentEncoding.Select(c => new HttpContentCodingHeaderValue(c)).ToList();
+        }
+
+        public IReadOnlyList<HttpContentCodingHeaderValue> ContentEncoding { get; private set; }
+    }
+
+    public sealed class HttpContentCodingHeaderValue
+    {
+        internal HttpContentCodingHeaderValue(string contentCoding)
+        {
+            ContentCoding = contentCoding;
+        }
+
+        public string ContentCoding { get; private set; }
+    }
+}
+
+namespace Windows.Web.Http.Filters
+{
+    public interface IHttpFilter
+    {
+    }
+}
