@@ -22,14 +22,7 @@ namespace Windows.Web.Http
 
     public sealed class HttpMethod
     {
-        private HttpMethod(string method)
-        {
-            Method = method;
-        }
-
-        public string Method { get; private set; }
-
-        public static HttpMethod Get { get; } = new HttpMethod("GET");
+        public static HttpMethod Get { get; } = new HttpMethod();
     }
 
     public sealed class HttpClient

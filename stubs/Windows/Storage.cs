@@ -54,7 +54,6 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
     public class Buffer : IBuffer
@@ -65,8 +64,6 @@ namespace Windows.Storage.Streams
         }
 
         internal byte[] Bytes { get; private set; }
-
-        public uint Length => (uint)Bytes.Length;
     }
 }
 
