@@ -29,6 +29,9 @@ namespace AudibleWin32Adapter.Tests
 
             byte[] two = activation.ParseActivationResponse(Response("(version=1)\n(filled_slot_count=2)\n(signature_size=70)\n(slot=0)\n(group_id=0)\n(slot=1)\n(group_id=0)\n", Signature(1)));
             Assert.Equal(Signature(1).Concat(new byte[70]), two);
+
+            byte[] three = activation.ParseActivationResponse(Response("(version=2)\n(filled_slot_count=3)\n(signature_size=70)\n(slot=0)\n(group_id=0)\n(slot=1)\n(group_id=0)\n(slot=2)\n(group_id=1)\n", Signature(1).Concat(Signature(80)).Concat(Signature(160)).ToArray()));
+            Assert.Equal(Signature(1).Concat(Signature(80)).Concat(Signature(160)), three);
         }
 
         [Fact]

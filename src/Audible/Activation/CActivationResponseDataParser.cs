@@ -80,7 +80,6 @@ namespace Audible.Activation
                 if ((mem.Length - mem.Position) >= signature_size) 
                 {
                     mem.Read(car, i*signature_size, signature_size);
-					mem.Seek(this.pos, SeekOrigin.Current);
                 }
                 else
                 {
