@@ -50,7 +50,7 @@ namespace AudibleWin32Adapter.Tests
         }
 
         [Fact]
-        public void CreateActivationRequest_EscapesTheCallersValues_AndSendsTheWholeDeviceId()
+        public void CreateActivationRequest_EscapesTheCallersValues_AndSendsTwentyBytesOfTheDeviceId()
         {
             byte[] deviceId = Enumerable.Range(250, 24).Select(i => (byte)i).ToArray();
 
@@ -62,7 +62,10 @@ namespace AudibleWin32Adapter.Tests
             Assert.Contains("&user_alias=a%20b%26c&", register);
             Assert.Contains("&password=p%3Dw%23d&", register);
             Assert.EndsWith("&player_model=Model%2F1", register);
-            Assert.Contains("&player_id=" + Uri.EscapeDataString(Convert.ToBase64String(deviceId)) + "&", register);
+            Assert.Contains("&player_id=" + Uri.EscapeDataString(Convert.ToBase64String(deviceId, 0, 20)) + "&", register);
+
+            string shortId = activation.CreateActivationRequest("a", "p", new byte[] { 1, 2, 3, 4 }, "m", true);
+            Assert.Contains("&player_id=" + Uri.EscapeDataString(Convert.ToBase64String(new byte[] { 1, 2, 3, 4 }.Concat(new byte[16]).ToArray())) + "&", shortId);
         }
     }
 }

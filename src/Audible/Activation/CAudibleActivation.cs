@@ -52,7 +52,7 @@ namespace Audible.Activation
             // they stand, so they must never contain '&', '=' or '#'.
             string uri = "https://www.licensing.example/cgi-bin/licensemgr.cgi?action="
                 + (register ? "register" : "de-register")
-                + "&player_id=" + Uri.EscapeDataString(Convert.ToBase64String(deviceID))
+                + "&player_id=" + Uri.EscapeDataString(base64EncodeDeviceID(deviceIDString))
                 + "&user_alias=" + Uri.EscapeDataString(username)
                 + "&password=" + Uri.EscapeDataString(password)
                 + "&domain=www.licensing.example"
