@@ -529,7 +529,7 @@ namespace AudibleWin32Adapter
                 // field is read as the VID and its second as the PID, so
                 // "vid_1a2b&pid_3c4d&rev_0112" gives "1a2b" and "3c4d". The match ignores case. A
                 // segment without '&' or '_' throws IndexOutOfRangeException.
-                if (deviceIdParts[i].Contains("VID") && deviceIdParts[i].Contains("PID"))
+                if (deviceIdParts[i].Contains("VID", StringComparison.OrdinalIgnoreCase) && deviceIdParts[i].Contains("PID", StringComparison.OrdinalIgnoreCase))
                 {
                     string deviceIdVid = deviceIdParts[i].Split('&')[0];
                     string deviceIdPid = deviceIdParts[i].Split('&')[1];

@@ -20,7 +20,7 @@ namespace AudibleWin32Adapter.Tests
     {
         public const string MscId = @"\\?\usbstor#vid_1234&pid_5678#Disk&Ven_Maker&Prod_Player&Rev_1.00#1234567890ABCDEF&0#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";
         public const string ListedVendorMscId = @"\\?\usbstor#vid_0ef8&pid_0001#Disk&Ven_Other&Prod_Clip&Rev_2.00#SERIAL01&0#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";
-        public const string MtpId = @"\\?\USB#VID_1C71&PID_C150#0123-4567-89AB#{6ac27878-a6fa-4155-ba85-f98f491d4f33}";
+        public const string MtpId = @"\\?\usb#vid_1c71&pid_c150#0123-4567-89AB#{6ac27878-a6fa-4155-ba85-f98f491d4f33}";
 
         public ConnectedDevices(params string[] ids)
         {
