@@ -90,9 +90,27 @@ namespace Windows.Web.Http.Headers
         internal HttpRequestHeaderCollection(Net.Headers.HttpRequestHeaders headers)
         {
             AcceptEncoding = new HttpContentCodingWithQualityHeaderValueCollection(headers.AcceptEncoding);
+            UserAgent = new HttpProductInfoHeaderValueCollection(headers.UserAgent);
         }
 
         public HttpContentCodingWithQualityHeaderValueCollection AcceptEncoding { get; private set; }
+
+        public HttpProductInfoHeaderValueCollection UserAgent { get; private set; }
+    }
+
+    public sealed class HttpProductInfoHeaderValueCollection
+    {
+        private readonly Net.Headers.HttpHeaderValueCollection<Net.Headers.ProductInfoHeaderValue> values;
+
+        internal HttpProductInfoHeaderValueCollection(Net.Headers.HttpHeaderValueCollection<Net.Headers.ProductInfoHeaderValue> values)
+        {
+            this.values = values;
+        }
+
+        public void ParseAdd(string input)
+        {
+            values.ParseAdd(input);
+        }
     }
 
     public sealed class HttpContentCodingWithQualityHeaderValueCollection

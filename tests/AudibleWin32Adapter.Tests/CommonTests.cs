@@ -38,6 +38,8 @@ namespace AudibleWin32Adapter.Tests
 
         public int Requests { get; private set; }
 
+        public string UserAgent { get; private set; }
+
         public static Action<HttpListenerResponse> Status(int status, string body = "body")
         {
             return response =>
@@ -62,6 +64,7 @@ namespace AudibleWin32Adapter.Tests
                     return;
                 }
                 Requests++;
+                UserAgent = context.Request.UserAgent;
                 responses.Dequeue()(context.Response);
                 context.Response.Close();
             }
@@ -89,6 +92,7 @@ namespace AudibleWin32Adapter.Tests
                 var response = await Send(server.Url);
                 Assert.Equal("licence", Encoding.UTF8.GetString(await RequestHelper.ReadByteResponse(response)));
                 Assert.Equal(2, server.Requests);
+                Assert.Equal(RequestHelper.UserAgentHeader, server.UserAgent);
             }
 
             using (var server = new TestServer(TestServer.Status(404), TestServer.Status(200)))

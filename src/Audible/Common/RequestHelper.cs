@@ -171,7 +171,7 @@ namespace Audible.Common
         }
 
         /// <summary>
-        /// Evaluates the user agent header value for the specified HttpClient; exceptions are ignored
+        /// Sets the user agent header value on the specified HttpClient; exceptions are ignored
         /// </summary>
         /// <param name="client">The HttpClient the user agent string is meant for</param>
         public static void SetUserAgentHeader(HttpClient client)
@@ -179,7 +179,7 @@ namespace Audible.Common
             try
             {
                 var header = UserAgentHeader;
-
+                client.DefaultRequestHeaders.UserAgent.ParseAdd(header);
             }
             catch (Exception)
             {
