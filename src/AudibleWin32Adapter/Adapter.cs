@@ -675,9 +675,8 @@ namespace AudibleWin32Adapter
         private byte[] GetActivationId(string deviceId, bool useSerialNumberConversion)
         {
             // In conversion mode the length is fixed at 16 hex characters, which means at most 8
-            // parsed bytes. Otherwise it is the full character count, and the copy below throws if
-            // that exceeds the 16-byte buffer.
-            int length = useSerialNumberConversion ? 16 : deviceId.ToCharArray().Length;
+            // parsed bytes. Otherwise it is the character count, at most the 16-byte buffer.
+            int length = useSerialNumberConversion ? 16 : Math.Min(deviceId.ToCharArray().Length, 16);
 
             if (string.IsNullOrEmpty(deviceId))
             {
@@ -794,10 +793,8 @@ namespace AudibleWin32Adapter
                         byte[] deviceIdByteArray = GetActivationId(deviceId, useSerialNumberConversion);
                         // The 16-byte ID goes into a 20-byte buffer, so the last 4 bytes are
                         // always zero. 20 bytes encode to 28 Base64 characters ending in one "=".
-                        // The copy count is the ID's character count, so the ID must be 16
-                        // characters or fewer.
                         byte[] activationBytes = new byte[20];
-                        Array.Copy(deviceIdByteArray, activationBytes, deviceId.ToCharArray().Length);
+                        Array.Copy(deviceIdByteArray, activationBytes, deviceIdByteArray.Length);
                         // This is standard Base64, not the URL-safe variant, so '+', '/' and the
                         // trailing '=' all need the percent-escaping that follows ('=' becomes
                         // %3D).
@@ -878,10 +875,8 @@ namespace AudibleWin32Adapter
             byte[] deviceIdByteArray = GetActivationId(deviceIdWithoutDash, useSerialNumberConversion);
             byte[] activationBytes = new byte[20];
             byte[] deviceIdByteArrayWithSerial = new byte[20];
-            // The copy count is the dash-free ID's length, so that ID must be 16 characters or
-            // fewer.
-            Array.Copy(deviceIdByteArray, activationBytes, deviceIdWithoutDash.ToCharArray().Length);
-            Array.Copy(deviceIdByteArray, deviceIdByteArrayWithSerial, deviceMTPId.ToCharArray().Length);
+            Array.Copy(deviceIdByteArray, activationBytes, deviceIdByteArray.Length);
+            Array.Copy(deviceIdByteArray, deviceIdByteArrayWithSerial, deviceIdByteArray.Length);
             string activation = System.Convert.ToBase64String(activationBytes);
             string activationWithSerial = System.Convert.ToBase64String(deviceIdByteArrayWithSerial);
 

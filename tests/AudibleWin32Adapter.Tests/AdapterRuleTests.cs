@@ -29,6 +29,16 @@ namespace AudibleWin32Adapter.Tests
                 Encoding.ASCII.GetBytes("SERIAL01").CopyTo(expected, 0);
                 Assert.Equal(Uri.EscapeDataString(Convert.ToBase64String(expected)), response.ActivationId);
             }
+
+            // A serial longer than 16 characters gives the ASCII bytes of its first 16.
+            using (new ConnectedDevices(@"\\?\usbstor#vid_0ef8&pid_0001#Disk&Ven_Other&Prod_Clip&Rev_2.00#SERIAL0123456789ABC&0#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}"))
+            {
+                var response = (DeviceResponse)await adapter.GetDeviceInformation("{\"productId\":1,\"vendorId\":3832,\"audibleHomeFolder\":\"Audible\"}");
+
+                byte[] expected = new byte[20];
+                Encoding.ASCII.GetBytes("SERIAL0123456789").CopyTo(expected, 0);
+                Assert.Equal(Uri.EscapeDataString(Convert.ToBase64String(expected)), response.ActivationId);
+            }
         }
 
         [Fact]
