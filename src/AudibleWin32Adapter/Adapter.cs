@@ -451,8 +451,8 @@ namespace AudibleWin32Adapter
 
                             // in all other cases, try to get a response for possible MSC device
                             var deviceResponse = await GetDeviceInformationMSC(deviceInfo, deviceRequest);
-                            // Null means the drive reported a different VID/PID than requested, so
-                            // the scan moves on to the next ID.
+                            // Null means the device is not a mass-storage drive, has no folder, or
+                            // reported a different VID/PID than requested, so the scan moves on.
                             if (deviceResponse != null)
                             {
                                 return deviceResponse;
@@ -731,16 +731,23 @@ namespace AudibleWin32Adapter
         {
             try
             {
+                // A device with no "Ven_" segment, such as a phone, is not a mass-storage drive,
+                // so the search moves on to the next device.
+                if (!device.Id.Contains("Ven_"))
+                {
+                    return null;
+                }
+
                 string deviceId = GetDeviceId(device);
                 StorageFolder storageForDevice = StorageDevice.FromId(device.Id);
                 DevicePathResolver pathResolver = new DevicePathResolver();
                 string devicePath = pathResolver.GetDevicePath(device, storageForDevice);
                 
-                // Checked before any command runs, so a path that does not exist throws and ends
-                // the whole search instead of returning null.
+                // Checked before any command runs: a device whose path does not exist is passed
+                // over, and the search moves on to the next device.
                 if (!Directory.Exists(devicePath))
                 {
-                    throw new DirectoryNotFoundException($"Device path not found: {devicePath}");
+                    return null;
                 }
                 
                 GetDeviceVidAndPidCommand getDeviceVidAndPidCommand = new GetDeviceVidAndPidCommand();

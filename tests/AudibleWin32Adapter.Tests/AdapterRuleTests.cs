@@ -50,12 +50,6 @@ namespace AudibleWin32Adapter.Tests
                 Assert.Contains("Cannot get activation, Id: SERIALXY", ex.Message);
             }
 
-            using (new ConnectedDevices(@"\\?\usbstor#vid_1234&pid_5678#Disk&Prod_Player&Rev_1.00#1234567890ABCDEF&0#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}"))
-            {
-                var ex = await Assert.ThrowsAsync<Exception>(() => adapter.GetDeviceInformation(MscRequest));
-                Assert.Contains("Cannot get deviceId external", ex.Message);
-            }
-
             using (new ConnectedDevices(@"\\?\USB#VID_1C71&PID_C150#0123456789AB#{6ac27878-a6fa-4155-ba85-f98f491d4f33}"))
             {
                 var ex = await Assert.ThrowsAsync<Exception>(() => adapter.GetDeviceInformation(MtpRequest));
