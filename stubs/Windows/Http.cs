@@ -22,10 +22,19 @@ namespace Windows.Web.Http
 
     public sealed class HttpMethod
     {
-        public static HttpMethod Get { get; } = new HttpMethod();
+        private HttpMethod(string method)
+        {
+            Method = method;
+        }
+
+        public static HttpMethod Get { get; } = new HttpMethod("GET");
+
+        public static HttpMethod Post { get; } = new HttpMethod("POST");
+
+        public string Method { get; private set; }
     }
 
-    public sealed class HttpClient
+    public sealed class HttpClient : IDisposable
     {
         private readonly Net.HttpClient client = new Net.HttpClient(new Net.HttpClientHandler { AutomaticDecompression = DecompressionMethods.None });
 
@@ -36,13 +45,50 @@ namespace Windows.Web.Http
 
         public HttpRequestHeaderCollection DefaultRequestHeaders { get; private set; }
 
-        public async Task<HttpResponseMessage> GetAsync(Uri uri)
+        public async Task<HttpResponseMessage> SendRequestAsync(HttpRequestMessage request)
         {
-            using (Net.HttpResponseMessage response = await client.GetAsync(uri))
+            var message = new Net.HttpRequestMessage(new Net.HttpMethod(request.Method.Method), request.RequestUri) { Content = request.Content?.Content };
+            using (Net.HttpResponseMessage response = await client.SendAsync(message))
             {
                 return new HttpResponseMessage(response, await response.Content.ReadAsByteArrayAsync());
             }
         }
+
+        public void Dispose()
+        {
+            client.Dispose();
+        }
+    }
+
+    public sealed class HttpRequestMessage
+    {
+        public HttpRequestMessage(HttpMethod method, Uri requestUri)
+        {
+            Method = method;
+            RequestUri = requestUri;
+        }
+
+        public HttpMethod Method { get; private set; }
+
+        public Uri RequestUri { get; private set; }
+
+        public HttpStringContent Content { get; set; }
+    }
+
+    public sealed class HttpStringContent
+    {
+        /// <summary>
+        /// UTF-8, the one encoding the stand-in holds.
+        /// </summary>
+        public HttpStringContent(string content, UnicodeEncoding encoding, string mediaType)
+        {
+            Content = new Net.StringContent(content, global::System.Text.Encoding.UTF8, mediaType);
+            Headers = new HttpContentHeaderCollection(Content.Headers);
+        }
+
+        internal Net.StringContent Content { get; private set; }
+
+        public HttpContentHeaderCollection Headers { get; private set; }
     }
 
     public sealed class HttpResponseMessage
@@ -52,7 +98,7 @@ namespace Windows.Web.Http
             StatusCode = (HttpStatusCode)(int)response.StatusCode;
             IsSuccessStatusCode = response.IsSuccessStatusCode;
             Headers = response.Headers.ToDictionary(h => h.Key, h => string.Join(", ", h.Value));
-            Content = new HttpBufferContent(body, new HttpContentHeaderCollection(response.Content.Headers.ContentEncoding));
+            Content = new HttpBufferContent(body, new HttpContentHeaderCollection(response.Content.Headers));
         }
 
         public HttpStatusCode StatusCode { get; private set; }
@@ -140,12 +186,53 @@ namespace Windows.Web.Http.Headers
 
     public sealed class HttpContentHeaderCollection
     {
-        internal HttpContentHeaderCollection(IEnumerable<string> contentEncoding)
+        internal HttpContentHeaderCollection(Net.Headers.HttpContentHeaders headers)
         {
-            ContentEncoding = contentEncoding.Select(c => new HttpContentCodingHeaderValue(c)).ToList();
+            ContentEncoding = headers.ContentEncoding.Select(c => new HttpContentCodingHeaderValue(c)).ToList();
+            ContentType = new HttpMediaTypeHeaderValue(headers.ContentType);
         }
 
         public IReadOnlyList<HttpContentCodingHeaderValue> ContentEncoding { get; private set; }
+
+        public HttpMediaTypeHeaderValue ContentType { get; private set; }
+    }
+
+    public sealed class HttpMediaTypeHeaderValue
+    {
+        internal HttpMediaTypeHeaderValue(Net.Headers.MediaTypeHeaderValue value)
+        {
+            Parameters = new HttpNameValueHeaderValueCollection(value);
+        }
+
+        public HttpNameValueHeaderValueCollection Parameters { get; private set; }
+    }
+
+    public sealed class HttpNameValueHeaderValueCollection
+    {
+        private readonly Net.Headers.MediaTypeHeaderValue value;
+
+        internal HttpNameValueHeaderValueCollection(Net.Headers.MediaTypeHeaderValue value)
+        {
+            this.value = value;
+        }
+
+        public void Add(HttpNameValueHeaderValue item)
+        {
+            value.Parameters.Add(new Net.Headers.NameValueHeaderValue(item.Name, item.Value));
+        }
+    }
+
+    public sealed class HttpNameValueHeaderValue
+    {
+        public HttpNameValueHeaderValue(string name, string value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; private set; }
+
+        public string Value { get; private set; }
     }
 
     public sealed class HttpContentCodingHeaderValue

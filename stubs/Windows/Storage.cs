@@ -52,6 +52,11 @@ namespace Windows.Storage.FileProperties
 
 namespace Windows.Storage.Streams
 {
+    public enum UnicodeEncoding
+    {
+        Utf8
+    }
+
     public interface IBuffer
     {
     }

@@ -40,6 +40,12 @@ namespace AudibleWin32Adapter.Tests
 
         public string UserAgent { get; private set; }
 
+        public string Method { get; private set; }
+
+        public string ContentType { get; private set; }
+
+        public string Body { get; private set; }
+
         public static Action<HttpListenerResponse> Status(int status, string body = "body")
         {
             return response =>
@@ -65,6 +71,9 @@ namespace AudibleWin32Adapter.Tests
                 }
                 Requests++;
                 UserAgent = context.Request.UserAgent;
+                Method = context.Request.HttpMethod;
+                ContentType = context.Request.ContentType;
+                Body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 responses.Dequeue()(context.Response);
                 context.Response.Close();
             }
@@ -102,6 +111,19 @@ namespace AudibleWin32Adapter.Tests
             }
 
             Assert.Null(await Send(""));
+        }
+
+        [Fact]
+        public async Task SendRequestWithRetry_SendsTheMethodBodyAndMediaType()
+        {
+            using (var server = new TestServer(TestServer.Status(200)))
+            {
+                var parameters = new RequestHelper.HttpRequestParameters() { Url = server.Url, Method = WinHttp.HttpMethod.Post, Content = "--b\r\nlicence\r\n--b--", MediaType = "multipart/form-data", MultipartContentBoundary = "b" };
+                Assert.NotNull(await RequestHelper.SendRequestWithRetry(parameters, 1, TimeSpan.Zero));
+                Assert.Equal("POST", server.Method);
+                Assert.Equal("multipart/form-data; charset=utf-8; boundary=b", server.ContentType);
+                Assert.Equal("--b\r\nlicence\r\n--b--", server.Body);
+            }
         }
 
         [Fact]

@@ -146,7 +146,19 @@ namespace Audible.Common
                     client.DefaultRequestHeaders.AcceptEncoding.Add(new HttpContentCodingWithQualityHeaderValue("deflate"));
                 }
 
-                return await client.GetAsync(url);
+                // The body is sent as a string of the given media type, text/plain when none is
+                // given, with the multipart boundary as a parameter of that type.
+                var request = new HttpRequestMessage(method, url);
+                if (content != null)
+                {
+                    request.Content = new HttpStringContent(content, Windows.Storage.Streams.UnicodeEncoding.Utf8, mediaType ?? "text/plain");
+                    if (multiPartBoundary != null)
+                    {
+                        request.Content.Headers.ContentType.Parameters.Add(new HttpNameValueHeaderValue("boundary", multiPartBoundary));
+                    }
+                }
+
+                return await client.SendRequestAsync(request);
             }
             catch (Exception)
             {
