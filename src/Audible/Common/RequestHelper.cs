@@ -68,7 +68,7 @@ namespace Audible.Common
                 return null;
             }
             
-            var client = new HttpClient();
+            using var client = new HttpClient();
             SetUserAgentHeader(client);
 
             Uri url;
