@@ -272,9 +272,8 @@ public class DevicePathResolver
                 .Where(d => d.DriveType == DriveType.Removable && d.IsReady))
             {
                 StringBuilder volumeName = new StringBuilder(MAX_PATH);
-                // The size argument must not exceed the buffer's capacity, so keep 260 equal to
-                // MAX_PATH.
-                if (GetVolumeNameForVolumeMountPoint(drive.Name, volumeName, 260))
+                // The size argument must not exceed the buffer's capacity.
+                if (GetVolumeNameForVolumeMountPoint(drive.Name, volumeName, MAX_PATH))
                 {
                     string volumeInstanceId = volumeName.ToString();
                     if (volumeInstanceId.Contains(targetInstanceId))
