@@ -790,11 +790,11 @@ namespace AudibleWin32Adapter
                     // Otherwise the method returns null.
                     if (deviceRequest.productId == getDeviceVidAndPidResponse.Pid && deviceRequest.vendorId == getDeviceVidAndPidResponse.Vid)
                     {
-                        int[] types = new int[] { 0x0EF8, 0xC1CA };
+                        int[] vendorIds = new int[] { 0x0EF8, 0xC1CA };
                         // The device Id is not used as an activation bytes for any device.
                         // This method tries to retrieve the Id of connected Audible Ready Device.
                         // Based on current testing with NW-A45 (vendorId 1272) and Simply Refreshing device (vendorId 49610).
-                        bool useSerialNumberConversion = !Array.Exists(types, vid => vid == deviceRequest.vendorId);
+                        bool useSerialNumberConversion = !Array.Exists(vendorIds, vid => vid == deviceRequest.vendorId);
                         // Vendors in the list get their ID's ASCII bytes. Every other vendor gets
                         // the ID parsed as pairs of hex digits.
                         byte[] deviceIdByteArray = GetActivationId(deviceId, useSerialNumberConversion);
@@ -874,8 +874,8 @@ namespace AudibleWin32Adapter
             // The device Id is not used as an activation bytes for any device.
             // This method tries to retrieve the Id of connected Audible Ready Device.
             // Based on current testing with NW-A45 (vendorId 1272) and Simply Refreshing device (vendorId 49610).
-            int[] types = new int[] { 0x0EF8, 0xC1CA };
-            bool useSerialNumberConversion = !Array.Exists(types, vid => vid == vendorId);
+            int[] vendorIds = new int[] { 0x0EF8, 0xC1CA };
+            bool useSerialNumberConversion = !Array.Exists(vendorIds, vid => vid == vendorId);
             // The activation bytes come from the dash-free ID, while the response carries the
             // dashed ID from GetMTPId.
             string deviceIdWithoutDash = GetMTPIdWithoutDash(device.Id);
