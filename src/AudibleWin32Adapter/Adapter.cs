@@ -881,15 +881,11 @@ namespace AudibleWin32Adapter
             string deviceIdWithoutDash = GetMTPIdWithoutDash(device.Id);
             byte[] deviceIdByteArray = GetActivationId(deviceIdWithoutDash, useSerialNumberConversion);
             byte[] activationBytes = new byte[20];
-            byte[] deviceIdByteArrayWithSerial = new byte[20];
             Array.Copy(deviceIdByteArray, activationBytes, deviceIdByteArray.Length);
-            Array.Copy(deviceIdByteArray, deviceIdByteArrayWithSerial, deviceIdByteArray.Length);
             string activation = System.Convert.ToBase64String(activationBytes);
-            string activationWithSerial = System.Convert.ToBase64String(deviceIdByteArrayWithSerial);
 
             // Encode the activation bytes to a Base64 UrlEncoded string, So Audible can recognize symbols like '/' to convert back to bytes
             string activationId_urlEncoded = Uri.EscapeDataString(activation);
-            string activationIdWithSerial_urlEncoded = Uri.EscapeDataString(activationWithSerial);
 
             DeviceResponse deviceResponse = new DeviceResponse(deviceMTPId, activationId_urlEncoded, getAudibleReadyDeviceInfoResponse, getDeviceVidAndPidResponse, storageForDevice);
             return Task.FromResult<object>(deviceResponse);
