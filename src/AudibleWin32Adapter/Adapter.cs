@@ -29,7 +29,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves device path information for an Audible Ready device
         /// </summary>
-        /// <param name="Object">Empty object parameter</param>
+        /// <param name="task">Empty object parameter</param>
         /// <returns>Device path information as a string</returns>
         public async Task<object> GetDevicePathInformation(object task)
         {
@@ -363,7 +363,8 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves an MTP device ID
         /// </summary>
-        /// <param name="Object">Empty object parameter</param>
+        /// <param name="vendorId">The VendorID of the MTP device.</param>
+        /// <param name="productId">The ProductID of the MTP device.</param>
         /// <returns>MTP Device Id as a string</returns>
         public async Task<object> GetMTPDeviceId(int vendorId, int productId)
         {
@@ -406,7 +407,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves the device information for an MSC device
         /// </summary>
-        /// <param name="Object">The input to the task. In this case, the input parameter is used for the device request.</param>
+        /// <param name="task">The input to the task. In this case, the input parameter is used for the device request.</param>
         /// <returns>DeviceResponse as an Object</returns>
         public async Task<object> GetDeviceInformation(object task)
         {
@@ -483,8 +484,8 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Verify if the given VendorID and ProductID is a supported MTP device.
         /// </summary>
-        /// <param name="Int32">The VendorID of the given MTP device.</param>
-        /// <param name="Int32">The ProductID of the given MTP device.</param>
+        /// <param name="vendorId">The VendorID of the given MTP device.</param>
+        /// <param name="productId">The ProductID of the given MTP device.</param>
         /// <returns>Is the given device deemed a valid MTP device by Audible.</returns>
         private bool isSupportedMTPDevice(int vendorId, int productId)
         {
@@ -513,9 +514,9 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Verify if the given VendorID and ProductID is the same for a given Device Id.
         /// </summary>
-        /// <param name="Int32">The VendorID of the given MTP device.</param>
-        /// <param name="Int32">The ProductID of the given MTP device.</param>
-        /// <param name="String">The Device Id to check against.</param>
+        /// <param name="vendorId">The VendorID of the given MTP device.</param>
+        /// <param name="productId">The ProductID of the given MTP device.</param>
+        /// <param name="deviceId">The Device Id to check against.</param>
         /// <returns>Does the given device ids share the same Vendor Id and Product Id.</returns>
         private bool isSameProductIdAndVendorId(int vendorId, int productId, string deviceId)
         {
@@ -545,7 +546,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves activation data from Audible server
         /// </summary>
-        /// <param name="String">URL to the licenseForCustomerToken</param>
+        /// <param name="url">URL to the licenseForCustomerToken</param>
         /// <returns>Activation data in byte</returns>
         private static async Task<byte[]> ActivateDeviceWithUrl(string url)
         {
@@ -564,7 +565,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieve the Id of the Device. Useful for creating MTP Id.
         /// </summary>
-        /// <param name="String">The current Id to be processed.</param>
+        /// <param name="id">The current Id to be processed.</param>
         /// <returns>The deviceId as string.</returns>
         private static string GetMTPId(string id)
         {
@@ -608,7 +609,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieve the Id of the Device without '-'. Useful for creating Activation bytes for Mtp.
         /// </summary>
-        /// <param name="String">The current Id to be processed.</param>
+        /// <param name="id">The current Id to be processed.</param>
         /// <returns>The deviceId as string.</returns>
         private static string GetMTPIdWithoutDash(string id)
         {
@@ -669,8 +670,8 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieve activation Id of the Device.
         /// </summary>
-        /// <param name="String">The deviceId which is processed from Device.Id.</param>
-        /// <param name="Bool">if a conversion of serial number is desired.</param>
+        /// <param name="deviceId">The deviceId which is processed from Device.Id.</param>
+        /// <param name="useSerialNumberConversion">if a conversion of serial number is desired.</param>
         /// <returns>byte value of the deviceId.</returns>
         private byte[] GetActivationId(string deviceId, bool useSerialNumberConversion)
         {
@@ -725,7 +726,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieve the MSC Device Information.
         /// </summary>
-        /// <param name="DeviceInformation">The Windows Device Information Object</param>
+        /// <param name="device">The Windows Device Information Object</param>
         /// <returns>DeviceResponse as an Object</returns>
         private async Task<object> GetDeviceInformationMSC(DeviceInformation device, DeviceRequest deviceRequest)
         {
@@ -834,7 +835,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieve the MTP Device Information.
         /// </summary>
-        /// <param name="DeviceInformation">The Windows Device Information Object</param>
+        /// <param name="device">The Windows Device Information Object</param>
         /// <returns>DeviceResponse as an Object</returns>
         private Task<object> GetDeviceInformationMTP(DeviceInformation device, int vendorId)
         {
@@ -894,7 +895,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves device storage information
         /// </summary>
-        /// <param name="Object">Empty object parameter</param>
+        /// <param name="task">The index of the device, as a string</param>
         /// <returns>Device storage information as a string</returns>
         public async Task<object> GetDeviceStorageInformation(object task)
         {
@@ -930,7 +931,7 @@ namespace AudibleWin32Adapter
         /// <summary>
         /// Retrieves the device ID from the device information.
         /// </summary>
-        /// <param name="Object">The Windows Device Information Object.</param>
+        /// <param name="deviceInformation">The Windows Device Information Object.</param>
         /// <returns>The device ID as string.</returns>
         public string GetDeviceId(DeviceInformation deviceInformation)
         {
