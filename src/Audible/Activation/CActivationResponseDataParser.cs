@@ -69,9 +69,8 @@ namespace Audible.Activation
                 this.extractValueInt("group_id");
             }
 
-            int remainingSlots = this.response_data.Length - this.pos;
             // Example: 3 slots give a 210-byte buffer. Slots with no data left stay zero-filled.
-            byte[] car = new byte[slots*signature_size] ;
+            byte[] signatures = new byte[slots*signature_size] ;
 
 			MemoryStream mem = new MemoryStream(this.response_data, 0, this.response_data.Length, true);
 			mem.Seek(this.pos, SeekOrigin.Current);
@@ -79,7 +78,7 @@ namespace Audible.Activation
             {
                 if ((mem.Length - mem.Position) >= signature_size) 
                 {
-                    mem.Read(car, i*signature_size, signature_size);
+                    mem.Read(signatures, i*signature_size, signature_size);
                 }
                 else
                 {
@@ -87,7 +86,7 @@ namespace Audible.Activation
                 }
             } 
 
-            return car; 
+            return signatures; 
         }
 
         /// <summary>
@@ -118,7 +117,7 @@ namespace Audible.Activation
                 }
             }
 
-            return null; 
+            return null;
         }
 
 
@@ -146,14 +145,12 @@ namespace Audible.Activation
 
         static private string getActivationErrorResFromString(string error)
         {
-            var res = default(string); 
-            return res; 
+            return null;
         }
 
         protected string getActivationError(string error)
         {
-            var str = default(string);
-            str = CActivationResponseDataParser.getActivationErrorResFromString(error);
+            string str = CActivationResponseDataParser.getActivationErrorResFromString(error);
             if (str != null) 
             {
                 return str;
