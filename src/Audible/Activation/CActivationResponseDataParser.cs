@@ -117,7 +117,7 @@ namespace Audible.Activation
                 }
             }
 
-            return null;
+            return null; 
         }
 
 
